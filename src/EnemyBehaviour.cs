@@ -118,12 +118,14 @@ public class EnemyBehaviour : MonoBehaviour {
 		NotificationCenter.defaultCenter.addListener (OnTouchedScreenAccel, NotificationType.OnTouchedScreenAccel);
 		NotificationCenter.defaultCenter.addListener (OnSpeedUp, NotificationType.OnSpeedUp);
 		NotificationCenter.defaultCenter.addListener (OnPlayerDestroyed, NotificationType.OnPlayerDestroyed);
+		NotificationCenter.defaultCenter.addListener (OnPlayerHitFromBack, NotificationType.OnPlayerHitFromBack);
 	}
 	void OnDisable()
 	{
 		NotificationCenter.defaultCenter.removeListener (OnTouchedScreenAccel, NotificationType.OnTouchedScreenAccel);
 		NotificationCenter.defaultCenter.removeListener (OnSpeedUp, NotificationType.OnSpeedUp);
 		NotificationCenter.defaultCenter.removeListener (OnPlayerDestroyed, NotificationType.OnPlayerDestroyed);
+		NotificationCenter.defaultCenter.removeListener (OnPlayerHitFromBack, NotificationType.OnPlayerHitFromBack);
 	}
 	void LateUpdate()
 	{
@@ -297,7 +299,7 @@ public class EnemyBehaviour : MonoBehaviour {
 					{
 						if (!dead && !playerHitBack && !returnToNormal)
 						{
-							if (CanShoot && bullets > 0)
+							if (CanShoot && bullets > 1)
 							{
 								if (transform.position.z < 80)
 								{
