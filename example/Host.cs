@@ -52,7 +52,7 @@ public static class Host
 		return child;
 	}
 
-	// Each step of Time.deltaTime: Start once, FixedUpdate on the active objects, physics, then due removals.
+	// Each step of Time.deltaTime: Start once, FixedUpdate on the active objects, physics, then due removals, printed.
 	public static void Run(float seconds)
 	{
 		for (int step = (int)Math.Round(seconds / Time.deltaTime); step > 0; step--)
@@ -65,7 +65,10 @@ public static class Host
 					g.SendMessage("FixedUpdate");
 			Physics.Simulate(Time.deltaTime);
 			Time.time += Time.deltaTime;
+			var before = GameObject.scene.ToList();
 			UnityEngine.Object.RemoveDestroyed();
+			foreach (var gone in before.Except(GameObject.scene))
+				Console.WriteLine($"{Time.time:F2} {gone.name} left the scene");
 		}
 	}
 
