@@ -65,9 +65,7 @@ public static class Host
 					g.SendMessage("FixedUpdate");
 			Physics.Simulate(Time.deltaTime);
 			Time.time += Time.deltaTime;
-			var before = GameObject.scene.ToList();
-			UnityEngine.Object.RemoveDestroyed();
-			foreach (var gone in before.Except(GameObject.scene))
+			foreach (var gone in UnityEngine.Object.RemoveDestroyed())
 				Console.WriteLine($"{Time.time:F2} {gone.name} left the scene");
 		}
 	}

@@ -77,14 +77,14 @@ public class Object
 
 	public static void Destroy(GameObject obj, float t) => destroying.Add((obj, Time.time + t));
 
-	// Not Unity's: the host calls it after each step to take out the objects whose Destroy time has come.
-	public static void RemoveDestroyed()
+	// Not Unity's: the host calls it after each step to take out the objects whose Destroy time has come;
+	// it returns them.
+	public static List<GameObject> RemoveDestroyed()
 	{
-		foreach (var due in destroying.Where(d => d.time <= Time.time).ToList())
-		{
-			destroying.Remove(due);
-			GameObject.scene.Remove(due.target);
-		}
+		var due = destroying.Where(d => d.time <= Time.time).ToList();
+		destroying.RemoveAll(d => d.time <= Time.time);
+		GameObject.scene.RemoveAll(g => due.Any(d => d.target == g));
+		return due.Select(d => d.target).ToList();
 	}
 
 	public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
