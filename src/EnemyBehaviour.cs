@@ -384,11 +384,10 @@ public class EnemyBehaviour : MonoBehaviour {
 	public void Destroyed()
 	{
 		dead = true;
-		
+		deadTimeCounter = 0f;
 
 		#region TankExplodes
 		if (EnemyExplodeWhenDead == true) {	
-			deadTimeCounter = 0f;
 			if(Fire!=null)
 			{
 				Fire.emit = true;			
@@ -408,7 +407,7 @@ public class EnemyBehaviour : MonoBehaviour {
 			transform.GetComponent<Rigidbody> ().velocity = new Vector3(0,0,0);
 			// Impulse up and sideways at a random x offset makes the wreck tumble; its forward
 			// part scales with the current speed.
-			transform.GetComponent<Rigidbody> ().AddForceAtPosition (new Vector3 (Random.Range (-6f, 6f), Random.Range(6f,11f),Random.Range(-enemyDir.z*0.3f,-enemyDir.z*1f)), new Vector3 (Random.Range (-10, 10), 0, 0),ForceMode.Impulse);
+			transform.GetComponent<Rigidbody> ().AddForceAtPosition (new Vector3 (Random.Range (-6f, 6f), Random.Range(6f,11f),Random.Range(-enemyDir.z*0.3f,-enemyDir.z*1f)), transform.position + new Vector3 (Random.Range (-10, 10), 0, 0),ForceMode.Impulse);
 			if (EnemyDisappearWhenDead)
 			{
 				for (int i = 0; i < gameObject.transform.childCount; i++)

@@ -191,6 +191,7 @@ public class EnemyTests
 		Assert.False(tank.ShadowTexture.activeSelf || tank.LeftFire.enableEmission);
 		Assert.Equal(RigidbodyConstraints.None, Body.constraints);
 		Assert.True(Body.velocity.y >= 6f);
+		Assert.Equal(0f, Body.angularVelocity.x);
 		var animation = tank.EnemyAnimationComponent[0];
 		Assert.True(animation.IsPlaying("Dead"));
 		Assert.InRange(animation["Dead"].speed, 0.5f, 1.5f);
@@ -222,6 +223,11 @@ public class EnemyTests
 		Host.Run(0.2f);
 		Assert.False(wreck.gameObject.activeSelf);
 		Assert.False(InScene("WaterSplashPrefab(Clone)"));
+		wreck.Dead = false;
+		wreck.gameObject.SetActive(true);
+		wreck.Destroyed();
+		Host.Run(1f);
+		Assert.True(wreck.gameObject.activeSelf);
 	}
 
 	[Fact]

@@ -203,7 +203,14 @@ public class Rigidbody : Component
 
 	public void AddForce(Vector3 force, ForceMode mode) => velocity += mode == ForceMode.Impulse ? force : force * Time.deltaTime;
 
-	public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode) => AddForce(force, mode);
+	// Unit mass and inertia: the push at an arm from the body's position also spins it.
+	public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode)
+	{
+		AddForce(force, mode);
+		var arm = position - transform.position;
+		var push = mode == ForceMode.Impulse ? force : force * Time.deltaTime;
+		angularVelocity += new Vector3(arm.y * push.z - arm.z * push.y, arm.z * push.x - arm.x * push.z, arm.x * push.y - arm.y * push.x);
+	}
 }
 
 public static class Physics
