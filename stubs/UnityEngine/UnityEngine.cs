@@ -201,14 +201,17 @@ public class Rigidbody : Component
 	public bool useGravity = true;
 	public float drag;
 
-	public void AddForce(Vector3 force, ForceMode mode) => velocity += mode == ForceMode.Impulse ? force : force * Time.deltaTime;
+	// Unit mass: an impulse is the change of velocity, any other force acts for one step.
+	static Vector3 Push(Vector3 force, ForceMode mode) => mode == ForceMode.Impulse ? force : force * Time.deltaTime;
 
-	// Unit mass and inertia: the push at an arm from the body's position also spins it.
+	public void AddForce(Vector3 force, ForceMode mode) => velocity += Push(force, mode);
+
+	// Unit inertia too: the push at an arm from the body's position also spins it.
 	public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode)
 	{
-		AddForce(force, mode);
+		var push = Push(force, mode);
+		velocity += push;
 		var arm = position - transform.position;
-		var push = mode == ForceMode.Impulse ? force : force * Time.deltaTime;
 		angularVelocity += new Vector3(arm.y * push.z - arm.z * push.y, arm.z * push.x - arm.x * push.z, arm.x * push.y - arm.y * push.x);
 	}
 }
