@@ -275,10 +275,6 @@ public class EnemyBehaviour : MonoBehaviour {
 					// never grows and the Lerp factor stays constant.
 					timeForStop += Time.deltaTime*SMOOTH_STOP;
 				}
-				else
-				{
-					timeForStop=timeForStop;
-				}
 				if (timeForStop < TIME_TO_STOP)
 				{
 					// Repeated Lerp toward zero with a small factor gives a gradual stop rather
