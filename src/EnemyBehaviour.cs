@@ -467,13 +467,13 @@ public class EnemyBehaviour : MonoBehaviour {
 	}
 	private void OnTouchedScreenAccel(Notification note)
 	{
-		BoolNotification Bool = note as BoolNotification;
-		touchedScreen = Bool.varBool;
+		BoolNotification touchNote = note as BoolNotification;
+		touchedScreen = touchNote.varBool;
 	}
 	void OnSpeedUp(Notification note)
 	{
-		FloatNotification mystruct = note as FloatNotification;
-		SpeedIncrement = mystruct.varFloat;
+		FloatNotification speedUpNote = note as FloatNotification;
+		SpeedIncrement = speedUpNote.varFloat;
 		// Each speed-up also raises both hit-recovery speeds, so slowing after a hit scales with
 		// game speed.
 		backHitSpeed += SpeedIncrement;
