@@ -400,7 +400,7 @@ public class EnemyBehaviour : MonoBehaviour {
 			transform.GetComponent<Rigidbody> ().constraints = RigidbodyConstraints.None;
 			transform.GetComponent<Rigidbody> ().isKinematic = false;
 			transform.GetComponent<Rigidbody> ().useGravity = true;
-			transform.GetComponent<Rigidbody> ().velocity = new Vector3(0,0,0);
+			transform.GetComponent<Rigidbody> ().velocity = Vector3.zero;
 			// Impulse up and sideways at a random x offset makes the wreck tumble; its forward
 			// part scales with the current speed.
 			transform.GetComponent<Rigidbody> ().AddForceAtPosition (new Vector3 (Random.Range (-6f, 6f), Random.Range(6f,11f),Random.Range(-enemyDir.z*0.3f,-enemyDir.z*1f)), transform.position + new Vector3 (Random.Range (-10, 10), 0, 0),ForceMode.Impulse);
