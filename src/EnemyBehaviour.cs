@@ -425,7 +425,7 @@ public class EnemyBehaviour : MonoBehaviour {
 			}
 		}
 		else 
-		#region TankDIesPlaysAnimation
+		#region TankDiesPlaysAnimation
 		{
 			if (ShadowTexture) {
 				ShadowTexture.SetActive(false);
